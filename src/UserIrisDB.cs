@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 
 using System.Data.SqlClient;
 using System.Windows.Forms;
@@ -12,8 +13,8 @@ namespace IOM_cs
 {
     /// <summary>
     /// Static data-access helpers for the Person and TransitRecord tables. Every method except Open
-    /// and Close builds and opens its own connection from a fixed connection string, so the
-    /// connection stored by Open is used only by Close.
+    /// and Close builds and opens its own connection from the calling program's NewIOM connection
+    /// string, so the connection stored by Open is used only by Close.
     /// </summary>
     public class UserIrisDB
     {
@@ -22,6 +23,14 @@ namespace IOM_cs
         /// close; Close before any Open dereferences null.
         /// </summary>
         static SqlConnection sqlConnection = null;
+
+        /// <summary>
+        /// The connectionStrings entry named NewIOM in the calling program's configuration.
+        /// </summary>
+        static string sConnectionString
+        {
+            get { return ConfigurationManager.ConnectionStrings["NewIOM"].ConnectionString; }
+        }
         /*******************************************/
         //开启数据库连接
         public static int Open(string sConnection)
@@ -75,7 +84,7 @@ namespace IOM_cs
         //查找
         public static int IsUserPresent(string sUserID)
         {
-            SqlConnection conn = new SqlConnection("Data Source=dbhost.example;Initial Catalog=NewIOM;Integrated Security=True");
+            SqlConnection conn = new SqlConnection(sConnectionString);
             conn.Open();
             string query = "SELECT COUNT(*) FROM NewIOM.dbo.Person WHERE Id= @Id";
             SqlCommand cmd = new SqlCommand(query, conn);
@@ -92,7 +101,7 @@ namespace IOM_cs
         //获取所有
         public static DataSet GetPersonInfo()
         {
-            SqlConnection conn = new SqlConnection("Data Source=dbhost.example;Initial Catalog=NewIOM;Integrated Security=True");
+            SqlConnection conn = new SqlConnection(sConnectionString);
             conn.Open();
             string query = "SELECT  Id, Name, Gender, LastModifiedTime FROM NewIOM.dbo.Person";
             SqlDataAdapter da = new SqlDataAdapter(query, conn);
@@ -107,7 +116,7 @@ namespace IOM_cs
         public static int AddUser(string sUserID, string sUserName, string sGender, string sCreationTime)
         {
             int iAdd = -1;
-            SqlConnection conn = new SqlConnection("Data Source=dbhost.example;Initial Catalog=NewIOM;Integrated Security=True");
+            SqlConnection conn = new SqlConnection(sConnectionString);
             conn.Open();
             string query = "INSERT INTO NewIOM.dbo.Person(id,name,gender,CreationTime,LastModifiedTime)values(@id,@name,@gender,@CreationTime,@LastModifiedTime)";
             SqlCommand cmd = new SqlCommand(query, conn);
@@ -134,7 +143,7 @@ namespace IOM_cs
         public static int DeleteUser(string sUserID)
         {
             int iDelete = -1;
-            SqlConnection conn = new SqlConnection("Data Source=dbhost.example;Initial Catalog=NewIOM;Integrated Security=True");
+            SqlConnection conn = new SqlConnection(sConnectionString);
             conn.Open();
             string query = "DELETE FROM NewIOM.dbo.Person WHERE Id=@Id";
             SqlCommand cmd = new SqlCommand(query, conn);
@@ -158,7 +167,7 @@ namespace IOM_cs
         public static int UpdateUser(string sUserID0, string sUserID, string sName, string sGender, string sLastModifiedTime)
         {
             int iUpdate = -1;
-            SqlConnection conn = new SqlConnection("Data Source=dbhost.example;Initial Catalog=NewIOM;Integrated Security=True");
+            SqlConnection conn = new SqlConnection(sConnectionString);
             conn.Open();
             // Id is rewritten too, so Id0 selects the row by its old id and Id carries the new
             // one; passing the same value for both keeps the id unchanged.
@@ -225,7 +234,7 @@ namespace IOM_cs
 
         public static DataSet GetTansitRecord()
         {
-            SqlConnection conn = new SqlConnection("Data Source=dbhost.example;Initial Catalog=NewIOM;Integrated Security=True");
+            SqlConnection conn = new SqlConnection(sConnectionString);
             conn.Open();
             string query = "SELECT Name,MatchScore,MatchResult,TransitTime FROM NewIOM.dbo.TransitRecord";
             SqlDataAdapter da = new SqlDataAdapter(query, conn);
@@ -238,7 +247,7 @@ namespace IOM_cs
         public static int AddTransitRecord(string sTransitTime, string sName, string sMatchScore, string sMatchResult)
         {
             int iAdd = -1;
-            SqlConnection conn = new SqlConnection("Data Source=dbhost.example;Initial Catalog=NewIOM;Integrated Security=True");
+            SqlConnection conn = new SqlConnection(sConnectionString);
             conn.Open();
             string query = "INSERT INTO NewIOM.dbo.TransitRecord(TransitTime,Name,MatchScore,MatchResult)values(@TransitTime,@Name,@MatchScore,@MatchResult)";
             SqlCommand cmd = new SqlCommand(query, conn);
@@ -255,7 +264,7 @@ namespace IOM_cs
 
         public static DataSet GetAllUserDetails()
         {
-            SqlConnection conn = new SqlConnection("Data Source=dbhost.example;Initial Catalog=NewIOM;Integrated Security=True");
+            SqlConnection conn = new SqlConnection(sConnectionString);
             conn.Open();
             // The concatenated parts rely on the comma and trailing space to keep column names
             // apart; the iris code columns are included only in this query.
