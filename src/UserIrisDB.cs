@@ -62,12 +62,13 @@ namespace IOM_cs
         //关闭数据库连接
         public static int Close()
         {
-            // Stays -1 even when Close succeeds, because nothing sets it to 0, so callers cannot
-            // tell success from a non-SQL failure by this value.
+            // 0 once the connection is closed; stays -1 when a non-SQL exception was shown in a
+            // message box.
             int iClose = -1;
             try
             {
                 sqlConnection.Close();
+                iClose = 0;
             }
             catch (SqlException e)
             {
@@ -128,15 +129,15 @@ namespace IOM_cs
             cmd.Parameters.Add("@LastModifiedTime", SqlDbType.VarChar, 35).Value = sCreationTime.Trim();
             try
             {
-                cmd.ExecuteNonQuery();
+                iAdd = cmd.ExecuteNonQuery();
                 cmd.Dispose();
             }
             catch (Exception ex)
             {
                 System.Windows.Forms.MessageBox.Show("EXCEPTION: " + ex.Message);
             }
-            // Always -1, whether or not the insert succeeded, because iAdd is never assigned;
-            // failures are only reported through the message box.
+            // Rows inserted; stays -1 when the insert failed, which is reported through the
+            // message box.
             return iAdd;
         }
         //删除
@@ -256,8 +257,8 @@ namespace IOM_cs
             cmd.Parameters.Add("@MatchScore", SqlDbType.VarChar, 30).Value = sMatchScore.Trim();
             cmd.Parameters.Add("@MatchResult", SqlDbType.VarChar, 15).Value = sMatchResult.Trim();
             // No try block here: a failed insert throws to the caller, unlike AddUser. The return
-            // value is always -1.
-            cmd.ExecuteNonQuery();
+            // value is the number of rows inserted.
+            iAdd = cmd.ExecuteNonQuery();
             cmd.Dispose();
             return iAdd;
         }
