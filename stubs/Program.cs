@@ -10,6 +10,8 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 
+// SQL_Latin1_General_CP1_CI_AS, the collation of every text value
+byte[] collation = [0x09, 0x04, 0xD0, 0x00, 0x34];
 var db = new SqliteConnection("Data Source=:memory:");
 db.Open();
 using (var create = db.CreateCommand())
@@ -59,8 +61,10 @@ void Serve(NetworkStream stream)
             WriteMessage(stream, reply.ToArray());
         }
     }
-    catch (EndOfStreamException) { }
-    catch (IOException) { }
+    catch (IOException)
+    {
+        // The client closed the connection.
+    }
 }
 
 (byte, byte[]) ReadMessage(Stream stream)
@@ -79,23 +83,21 @@ void Serve(NetworkStream stream)
 
 void WriteMessage(Stream stream, byte[] data)
 {
-    const int size = 4096;
-    for (int at = 0, packet = 1; at < data.Length || at == 0; at += size - 8, packet++)
+    // Packets of at most the 4096 bytes that the login reply sets.
+    int at = 0, packet = 0;
+    do
     {
-        int length = Math.Min(size - 8, data.Length - at);
-        bool last = at + length == data.Length;
-        stream.Write([4, (byte)(last ? 1 : 0), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 0, (byte)packet, 0]);
-        stream.Write(data, at, length);
-        if (last)
-            break;
-    }
+        int length = Math.Min(4096 - 8, data.Length - at);
+        at += length;
+        stream.Write([4, (byte)(at == data.Length ? 1 : 0), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 0, (byte)++packet, 0]);
+        stream.Write(data, at - length, length);
+    } while (at < data.Length);
 }
 
 void Login(BinaryWriter w)
 {
     EnvChange(w, 1, Name("NewIOM"), Name("master"));
-    // SQL_Latin1_General_CP1_CI_AS
-    EnvChange(w, 7, [5, 0x09, 0x04, 0xD0, 0x00, 0x34], [0]);
+    EnvChange(w, 7, [5, .. collation], [0]);
     EnvChange(w, 4, Name("4096"), Name("4096"));
     byte[] ack = [1, 0x74, 0, 0, 4, .. Name("SqlStandIn"), 1, 0, 0, 0];
     w.Write((byte)0xAD);
@@ -139,7 +141,7 @@ void Rpc(BinaryWriter w, byte[] message)
         byte type = r.ReadByte();
         if (type != 0xE7 && type != 0xA7)
             throw new NotSupportedException("parameter type " + type);
-        r.ReadBytes(7);
+        r.ReadBytes(7); // maximum length and collation
         ushort length = r.ReadUInt16();
         byte[] data = length == 0xFFFF ? null : r.ReadBytes(length);
         var encoding = type == 0xE7 ? Encoding.Unicode : Encoding.Latin1;
@@ -217,7 +219,7 @@ int WriteRows(BinaryWriter w, SqliteDataReader reader)
         else if (kinds[i] == 'b')
             w.Write([0xA5, 0x40, 0x1F]);
         else
-            w.Write([0xE7, 0x40, 0x1F, 0x09, 0x04, 0xD0, 0x00, 0x34]);
+            w.Write([0xE7, 0x40, 0x1F, .. collation]);
         w.Write(Name(reader.GetName(i)));
     }
     foreach (var row in rows)
