@@ -3,7 +3,6 @@ using System.Configuration;
 using System.Data;
 using System.Linq;
 
-using IOM_cs;
 using Xunit;
 
 namespace IOM_cs.Tests
