@@ -96,23 +96,19 @@ void WriteMessage(Stream stream, byte[] data)
 
 void Login(BinaryWriter w)
 {
-    EnvChange(w, 1, Name("NewIOM"), Name("master"));
-    EnvChange(w, 7, [5, .. collation], [0]);
-    EnvChange(w, 4, Name("4096"), Name("4096"));
-    byte[] ack = [1, 0x74, 0, 0, 4, .. Name("SqlStandIn"), 1, 0, 0, 0];
-    w.Write((byte)0xAD);
-    w.Write((ushort)ack.Length);
-    w.Write(ack);
+    // ENVCHANGEs of database, collation and packet size, then LOGINACK.
+    Token(w, 0xE3, [1, .. Name("NewIOM"), .. Name("master")]);
+    Token(w, 0xE3, [7, 5, .. collation, 0]);
+    Token(w, 0xE3, [4, .. Name("4096"), .. Name("4096")]);
+    Token(w, 0xAD, [1, 0x74, 0, 0, 4, .. Name("SqlStandIn"), 1, 0, 0, 0]);
     Done(w, 0xFD, 0, 0, 0);
 }
 
-void EnvChange(BinaryWriter w, byte type, byte[] newValue, byte[] oldValue)
+void Token(BinaryWriter w, byte token, byte[] body)
 {
-    w.Write((byte)0xE3);
-    w.Write((ushort)(1 + newValue.Length + oldValue.Length));
-    w.Write(type);
-    w.Write(newValue);
-    w.Write(oldValue);
+    w.Write(token);
+    w.Write((ushort)body.Length);
+    w.Write(body);
 }
 
 byte[] Name(string s) => [(byte)s.Length, .. Encoding.Unicode.GetBytes(s)];
@@ -176,11 +172,8 @@ void Execute(BinaryWriter w, string sql, IEnumerable<(string, object)> parameter
         }
         catch (SqliteException e)
         {
-            byte[] error = [.. BitConverter.GetBytes(50000), 1, 16, .. BitConverter.GetBytes((ushort)e.Message.Length),
-                .. Encoding.Unicode.GetBytes(e.Message), .. Name("SqlStandIn"), 0, .. BitConverter.GetBytes(1)];
-            w.Write((byte)0xAA);
-            w.Write((ushort)error.Length);
-            w.Write(error);
+            Token(w, 0xAA, [.. BitConverter.GetBytes(50000), 1, 16, .. BitConverter.GetBytes((ushort)e.Message.Length),
+                .. Encoding.Unicode.GetBytes(e.Message), .. Name("SqlStandIn"), 0, .. BitConverter.GetBytes(1)]);
             status = 2;
         }
     }
