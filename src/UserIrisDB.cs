@@ -85,10 +85,10 @@ namespace IOM_cs
         //查找
         public static int IsUserPresent(string sUserID)
         {
-            SqlConnection conn = new SqlConnection(sConnectionString);
+            using SqlConnection conn = new SqlConnection(sConnectionString);
             conn.Open();
             string query = "SELECT COUNT(*) FROM NewIOM.dbo.Person WHERE Id= @Id";
-            SqlCommand cmd = new SqlCommand(query, conn);
+            using SqlCommand cmd = new SqlCommand(query, conn);
             // The id is trimmed and sent as VarChar(15), so " 42 " and "42" find the same row; a
             // null sUserID throws before the query runs.
             cmd.Parameters.Add("@Id", SqlDbType.VarChar, 15).Value = sUserID.Trim();
@@ -102,7 +102,7 @@ namespace IOM_cs
         //获取所有
         public static DataSet GetPersonInfo()
         {
-            SqlConnection conn = new SqlConnection(sConnectionString);
+            using SqlConnection conn = new SqlConnection(sConnectionString);
             conn.Open();
             string query = "SELECT  Id, Name, Gender, LastModifiedTime FROM NewIOM.dbo.Person";
             SqlDataAdapter da = new SqlDataAdapter(query, conn);
@@ -117,10 +117,10 @@ namespace IOM_cs
         public static int AddUser(string sUserID, string sUserName, string sGender, string sCreationTime)
         {
             int iAdd = -1;
-            SqlConnection conn = new SqlConnection(sConnectionString);
+            using SqlConnection conn = new SqlConnection(sConnectionString);
             conn.Open();
             string query = "INSERT INTO NewIOM.dbo.Person(id,name,gender,CreationTime,LastModifiedTime)values(@id,@name,@gender,@CreationTime,@LastModifiedTime)";
-            SqlCommand cmd = new SqlCommand(query, conn);
+            using SqlCommand cmd = new SqlCommand(query, conn);
             cmd.Parameters.Add("@id", SqlDbType.VarChar, 15).Value = sUserID.Trim();
             cmd.Parameters.Add("@name", SqlDbType.VarChar, 15).Value = sUserName.Trim();
             cmd.Parameters.Add("@gender", SqlDbType.VarChar, 15).Value = sGender.Trim();
@@ -144,10 +144,10 @@ namespace IOM_cs
         public static int DeleteUser(string sUserID)
         {
             int iDelete = -1;
-            SqlConnection conn = new SqlConnection(sConnectionString);
+            using SqlConnection conn = new SqlConnection(sConnectionString);
             conn.Open();
             string query = "DELETE FROM NewIOM.dbo.Person WHERE Id=@Id";
-            SqlCommand cmd = new SqlCommand(query, conn);
+            using SqlCommand cmd = new SqlCommand(query, conn);
             cmd.Parameters.Add("@Id", SqlDbType.VarChar, 15).Value = sUserID.Trim();
             try
             {
@@ -168,12 +168,12 @@ namespace IOM_cs
         public static int UpdateUser(string sUserID0, string sUserID, string sName, string sGender, string sLastModifiedTime)
         {
             int iUpdate = -1;
-            SqlConnection conn = new SqlConnection(sConnectionString);
+            using SqlConnection conn = new SqlConnection(sConnectionString);
             conn.Open();
             // Id is rewritten too, so Id0 selects the row by its old id and Id carries the new
             // one; passing the same value for both keeps the id unchanged.
             string query = "UPDATE Person SET Id=@Id, Name=@Name, Gender=@Gender,LastModifiedTime=@LastModifiedTime WHERE Id=@Id0";
-            SqlCommand cmd = new SqlCommand(query, conn);
+            using SqlCommand cmd = new SqlCommand(query, conn);
 
             SqlParameter vID0 = cmd.CreateParameter();
             // Names without "@" are accepted by SqlClient and matched to @Id0 and the other
@@ -235,7 +235,7 @@ namespace IOM_cs
 
         public static DataSet GetTansitRecord()
         {
-            SqlConnection conn = new SqlConnection(sConnectionString);
+            using SqlConnection conn = new SqlConnection(sConnectionString);
             conn.Open();
             string query = "SELECT Name,MatchScore,MatchResult,TransitTime FROM NewIOM.dbo.TransitRecord";
             SqlDataAdapter da = new SqlDataAdapter(query, conn);
@@ -248,10 +248,10 @@ namespace IOM_cs
         public static int AddTransitRecord(string sTransitTime, string sName, string sMatchScore, string sMatchResult)
         {
             int iAdd = -1;
-            SqlConnection conn = new SqlConnection(sConnectionString);
+            using SqlConnection conn = new SqlConnection(sConnectionString);
             conn.Open();
             string query = "INSERT INTO NewIOM.dbo.TransitRecord(TransitTime,Name,MatchScore,MatchResult)values(@TransitTime,@Name,@MatchScore,@MatchResult)";
-            SqlCommand cmd = new SqlCommand(query, conn);
+            using SqlCommand cmd = new SqlCommand(query, conn);
             cmd.Parameters.Add("@TransitTime", SqlDbType.VarChar, 50).Value = sTransitTime.Trim();
             cmd.Parameters.Add("@Name", SqlDbType.VarChar, 30).Value = sName.Trim();
             cmd.Parameters.Add("@MatchScore", SqlDbType.VarChar, 30).Value = sMatchScore.Trim();
@@ -265,14 +265,14 @@ namespace IOM_cs
 
         public static DataSet GetAllUserDetails()
         {
-            SqlConnection conn = new SqlConnection(sConnectionString);
+            using SqlConnection conn = new SqlConnection(sConnectionString);
             conn.Open();
             // The concatenated parts rely on the comma and trailing space to keep column names
             // apart; the iris code columns are included only in this query.
             String query = "SELECT Person.Id, Person.Name, Person.Gender, Person.CreationTime, Person.LastModifiedTime,"
                             + "Person.LIrisCodeData, Person.RIrisCodeData "
                               + "FROM NewIOM.dbo.Person";
-            SqlCommand cmd = new SqlCommand(query, conn);
+            using SqlCommand cmd = new SqlCommand(query, conn);
             SqlDataAdapter da = new SqlDataAdapter();
             da.SelectCommand = cmd;
             DataSet ds = new DataSet();

@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.Data;
+using System.Data.SqlClient;
 using System.Linq;
 
 using Xunit;
@@ -18,6 +19,13 @@ namespace IOM_cs.Tests
         static DataRow[] Rows(DataSet ds, string sColumn, string sValue)
         {
             return ds.Tables[0].Rows.Cast<DataRow>().Where(row => row[sColumn].ToString() == sValue).ToArray();
+        }
+
+        // Times out when the job before it left its connection open, as App.config allows one pooled connection.
+        static void AssertTheConnectionWasReturned()
+        {
+            using (SqlConnection conn = new SqlConnection(ConfigurationManager.ConnectionStrings["NewIOM"].ConnectionString))
+                conn.Open();
         }
 
         [Fact]
@@ -52,6 +60,7 @@ namespace IOM_cs.Tests
             UserIrisDB.AddUser(sId, "Ann", "F", "2026-12-01 09:00:00");
             DataRow row = Rows(UserIrisDB.GetPersonInfo(), "Id", sId).Single();
             Assert.Equal(new object[] { sId, "Ann", "F", "2026-12-01 09:00:00" }, row.ItemArray);
+            AssertTheConnectionWasReturned();
         }
 
         [Fact]
@@ -82,6 +91,7 @@ namespace IOM_cs.Tests
             Assert.Equal(1, UserIrisDB.AddTransitRecord("2026-12-02 10:30:00", sName, "0.92", "Pass"));
             DataRow row = Rows(UserIrisDB.GetTansitRecord(), "Name", sName).Single();
             Assert.Equal(new object[] { sName, "0.92", "Pass", "2026-12-02 10:30:00" }, row.ItemArray);
+            AssertTheConnectionWasReturned();
         }
 
         [Fact]
@@ -93,6 +103,7 @@ namespace IOM_cs.Tests
             Assert.Equal("2026-12-01 09:00:00", row["CreationTime"]);
             Assert.Equal(DBNull.Value, row["LIrisCodeData"]);
             Assert.Equal(DBNull.Value, row["RIrisCodeData"]);
+            AssertTheConnectionWasReturned();
         }
     }
 }
